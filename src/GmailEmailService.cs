@@ -24,6 +24,8 @@ namespace WelmeLin
                     
                 public GmailEmailService()
                 {
+                    _messages = new List<MailItemEntry>();
+                    _username = "";
                 }
 
                 public virtual unsafe void SetCredentials(sbyte* szEmail, sbyte* szPassword)
