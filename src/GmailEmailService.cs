@@ -101,6 +101,8 @@ namespace WelmeLin
                     foreach(MailItemEntry e in batch.Entries)
                     {
                         GDataBatchEntryData d = e.BatchData;
+                        if((d.Status.Code < 200) || (d.Status.Code > 299))
+                            hr = Module1.E_FAIL;
                     }    
                     // The list is cleared whatever the per-entry results were.
                     _messages.Clear();

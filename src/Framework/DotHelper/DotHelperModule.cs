@@ -96,6 +96,7 @@ namespace WelmeLin.Framework.DotHelper
         internal static void FreeGmailAdapter(CGmailAdapterHandle* handle)
         {
             GetGmailAdapter(handle).Free();
+            FreeGmailService(*(void**)handle);
         }
 
         internal static object GetGmailService(void* handle)
@@ -206,8 +207,8 @@ namespace WelmeLin.Framework.DotHelper
         {
             if (atom != null)
             {
-                StreamWriter stream = new StreamWriter(baseName, false, Encoding.UTF8);
-                XmlTextWriter writer = new XmlTextWriter(stream);
+                using StreamWriter stream = new StreamWriter(baseName, false, Encoding.UTF8);
+                using XmlTextWriter writer = new XmlTextWriter(stream);
                 writer.Formatting = Formatting.Indented;
                 // False writes standalone="no" in the XML declaration.
                 writer.WriteStartDocument(false);
