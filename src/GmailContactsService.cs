@@ -228,12 +228,12 @@ namespace WelmeLin
 
                     // Here the group comes from pParams->szEntryId and the member contact from
                     // pParams->szParentId.
-                    sbyte* szParentId = pParams->szEntryId;
-                    sbyte* szEntryId = pParams->szParentId;
+                    sbyte* szGroupId = pParams->szEntryId;
+                    sbyte* szContactId = pParams->szParentId;
                     int hr = Module1.S_OK, hr1;
 
                     //get the GData contact that corresponds to the source EntryID.
-                    hr1 = GetContactFromEntryId(szEntryId, ref contactEntry);
+                    hr1 = GetContactFromEntryId(szContactId, ref contactEntry);
                     if(hr1 < Module1.S_OK)
                     {
                         hr = hr1;
@@ -244,7 +244,7 @@ namespace WelmeLin
                         // No check is made for an existing membership to the same group, so
                         // repeating the call adds another element.
                         m = new GroupMembership();
-                        m.HRef = GetUrlFromEntryId(new string(szParentId));
+                        m.HRef = GetUrlFromEntryId(new string(szGroupId));
 
                         contactEntry.GroupMembership.Add(m);
                         // Marked dirty and queued so WriteDirtyEntries sends the new membership.
@@ -260,8 +260,8 @@ namespace WelmeLin
 
                     // As in AddToDistList, the group comes from szEntryId and the contact from
                     // szParentId.
-                    sbyte* pGroupId = pParams->szEntryId;
-                    sbyte* szEntryId = pParams->szParentId;
+                    sbyte* szGroupId = pParams->szEntryId;
+                    sbyte* szContactId = pParams->szParentId;
                     string groupId;
                     string entryUrl = null;
                     string membershipUrl = null;
@@ -272,18 +272,18 @@ namespace WelmeLin
 
 
                     //get the URLs that we need to check against the groupmembership HRef
-                    entryUrl = GetUrlFromEntryId(new string(pGroupId));
-                    membershipUrl = GetUrlFromEntryId(new string(szEntryId));
+                    entryUrl = GetUrlFromEntryId(new string(szGroupId));
+                    membershipUrl = GetUrlFromEntryId(new string(szContactId));
                 
                     //get the GData contact that corresponds to the source EntryID.
-                    hr1 = GetContactFromEntryId(szEntryId, ref contactEntry);
+                    hr1 = GetContactFromEntryId(szContactId, ref contactEntry);
                     if(hr1 < Module1.S_OK)
                     {                        
                         hr = hr1;
                     }
                     else
                     {
-                        groupId = GetUrlFromEntryId(new string(pGroupId));
+                        groupId = GetUrlFromEntryId(new string(szGroupId));
                         // The loop has to stop right after Remove, because continuing to enumerate
                         // a changed collection throws. Only the first matching membership is
                         // removed.
@@ -309,8 +309,8 @@ namespace WelmeLin
                 {
                     ContactEntry e = null;
                     AtomFeed batch = null;
-                    AtomFeed StatusFeed = null;
-                    ContactsFeed StatusFeed2 = null;
+                    AtomFeed statusFeed = null;
+                    ContactsFeed statusFeed2 = null;
                     IAddressBookCallback* pBook = pParams->pBook;
                 
                     int hr = Module1.S_OK, hr1;
@@ -333,27 +333,27 @@ namespace WelmeLin
                         if(batch.Entries.Count > 99)
                         {
                             // Posts to the batch link carried by the template feed.
-                            StatusFeed = _service.Batch(batch, new Uri(batch.Batch));
+                            statusFeed = _service.Batch(batch, new Uri(batch.Batch));
                         
                             // On the first failing batch this returns at once: earlier batches
                             // stay sent and later contacts are not sent.
-                            hr1 = CheckFeedForErrors((IInfoCallback*)pBook, StatusFeed);
+                            hr1 = CheckFeedForErrors((IInfoCallback*)pBook, statusFeed);
                             if(hr1 < Module1.S_OK)
                             {
                                 hr = hr1;
                                 return hr;
                             }
                             batch = null;
-                            StatusFeed2 = (ContactsFeed)StatusFeed;
+                            statusFeed2 = (ContactsFeed)statusFeed;
                         }
                     }
                 
                     // Sends the remainder of fewer than 100 entries.
                     if((batch != null) && (batch.Entries.Count > 0))
                     {
-                        StatusFeed = _service.Batch(batch, new Uri(batch.Batch));
+                        statusFeed = _service.Batch(batch, new Uri(batch.Batch));
                     
-                        hr1 = CheckFeedForErrors((IInfoCallback*)pBook, StatusFeed);
+                        hr1 = CheckFeedForErrors((IInfoCallback*)pBook, statusFeed);
                         if(hr1 < Module1.S_OK)
                         {
                             hr = hr1;
@@ -361,7 +361,7 @@ namespace WelmeLin
                         }
 
                         batch = null;
-                        StatusFeed2 = (ContactsFeed)StatusFeed;
+                        statusFeed2 = (ContactsFeed)statusFeed;
                     }    
 
                     return hr;
