@@ -52,7 +52,7 @@ namespace WelmeLin
                 {
                     // Several pr values share IsHome and IsWork, so one rel can map to more than
                     // one pr.
-                    NameVal[] phoneRels = new NameVal[] {
+                    _phoneRels = new NameVal[] {
                         new NameVal{ rel = ContactsRelationships.IsHome, pr = 0x3A09001E },
                         new NameVal{ rel = ContactsRelationships.IsHome, pr = 0x3A2F001E },
                         new NameVal{ rel = ContactsRelationships.IsHomeFax, pr = 0x3A25001E },                    
@@ -65,14 +65,12 @@ namespace WelmeLin
                         new NameVal{ rel = ContactsRelationships.IsWorkFax, pr = 0x3A24001E },
                         new NameVal{ rel = ContactsRelationships.IsFax, pr = 0x3A23001E }
                     };
-                    _phoneRels = phoneRels;
                     // The pr values start at 0 and are filled in by Init.
-                    NameVal[] postalRels = new NameVal[] {
+                    _postalRels = new NameVal[] {
                         new NameVal{ rel = ContactsRelationships.IsOther, pr = 0 },
                         new NameVal{ rel = ContactsRelationships.IsHome, pr = 0 },
                         new NameVal{ rel = ContactsRelationships.IsWork, pr = 0 }
                     };
-                    _postalRels = postalRels;
 
                 }
 
@@ -161,7 +159,6 @@ namespace WelmeLin
                     groupsQuery.NumberToRetrieve = 500;
                     feed = _service.Query(query);               
                     _contactsBatchFeed = new AtomFeed(feed);
-                    int total = feed.TotalResults;
 
                     while((feed != null) && (feed.Entries.Count > 0))
                     {
@@ -263,17 +260,14 @@ namespace WelmeLin
                     sbyte* szGroupId = pParams->szEntryId;
                     sbyte* szContactId = pParams->szParentId;
                     string groupId;
-                    string entryUrl = null;
-                    string membershipUrl = null;
 
                     ContactEntry contactEntry = null;
                 
                     int hr = Module1.S_OK, hr1;
 
 
-                    //get the URLs that we need to check against the groupmembership HRef
-                    entryUrl = GetUrlFromEntryId(new string(szGroupId));
-                    membershipUrl = GetUrlFromEntryId(new string(szContactId));
+                    //get the URL that we need to check against the groupmembership HRef
+                    groupId = GetUrlFromEntryId(new string(szGroupId));
                 
                     //get the GData contact that corresponds to the source EntryID.
                     hr1 = GetContactFromEntryId(szContactId, ref contactEntry);
@@ -283,7 +277,6 @@ namespace WelmeLin
                     }
                     else
                     {
-                        groupId = GetUrlFromEntryId(new string(szGroupId));
                         // The loop has to stop right after Remove, because continuing to enumerate
                         // a changed collection throws. Only the first matching membership is
                         // removed.
@@ -307,20 +300,16 @@ namespace WelmeLin
                 /// </summary>
                 public unsafe int WriteDirtyEntries(ContactsParameters* pParams)
                 {
-                    ContactEntry e = null;
                     AtomFeed batch = null;
                     AtomFeed statusFeed = null;
-                    ContactsFeed statusFeed2 = null;
                     IAddressBookCallback* pBook = pParams->pBook;
                 
                     int hr = Module1.S_OK, hr1;
 
                     //push our changed entries out to Google
-                    foreach(BaseContactEntry e2 in _changedContacts.Keys)
+                    // The cast throws InvalidCastException if a key is not a ContactEntry.
+                    foreach(ContactEntry e in _changedContacts.Keys)
                     {        
-                        // The cast throws InvalidCastException if a key is not a ContactEntry.
-                        e = (ContactEntry)(e2);
-
                         if(batch == null)
                         {
                             batch = GetContactsBatchFeed(GDataBatchOperationType.update);
@@ -344,7 +333,6 @@ namespace WelmeLin
                                 return hr;
                             }
                             batch = null;
-                            statusFeed2 = (ContactsFeed)statusFeed;
                         }
                     }
                 
@@ -361,7 +349,6 @@ namespace WelmeLin
                         }
 
                         batch = null;
-                        statusFeed2 = (ContactsFeed)statusFeed;
                     }    
 
                     return hr;
@@ -375,8 +362,7 @@ namespace WelmeLin
                 {
                     get
                     {
-                        IGDataRequestFactory rf = _service.RequestFactory;
-                        return rf;
+                        return _service.RequestFactory;
                     }
                 }
 
@@ -444,7 +430,7 @@ namespace WelmeLin
                     {
                         try
                         {
-                            c = (ContactEntry)(e);
+                            c = (ContactEntry)e;
                         }
                         catch(InvalidCastException)
                         {
@@ -464,8 +450,7 @@ namespace WelmeLin
                     // ASCII. For example, 8 prefix characters followed by "687474" give "htt". A
                     // string shorter than 8 characters throws ArgumentOutOfRangeException, and
                     // ASCIIEncoding turns bytes above 0x7F into '?'.
-                    string s2 = enc.GetString(HexEncoding.GetBytes(s.Substring(8)));
-                    return s2;
+                    return enc.GetString(HexEncoding.GetBytes(s.Substring(8)));
                 }
 
 

@@ -102,7 +102,6 @@ namespace Google.GData.Client
                 entry.ReadFrom(x);
                 feed.Entries.Add(entry);
             }
-            feed.TotalResults = entries.Length;
             feed.Batch = query.FeedUri + "/batch";
             int next = query.StartIndex + query.NumberToRetrieve;
             if (next <= entries.Length)
@@ -191,7 +190,6 @@ namespace Google.GData.Client
         public GDataBatchFeedData BatchData { get; set; }
         public string Batch { get; set; }
         public string NextChunk { get; set; }
-        public int TotalResults { get; set; }
 
         internal virtual AtomEntry CreateEntry()
         {
