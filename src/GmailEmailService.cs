@@ -33,7 +33,6 @@ namespace WelmeLin
                     string [] tokens;
                     string email;
 
-                    tokens = null;
                     email = new string(szEmail);
                     tokens = email.Split('@');
                     if(tokens.Length < 2)
@@ -55,12 +54,8 @@ namespace WelmeLin
                 /// </summary>
                 public unsafe int EndFolder(EmailParameters* pParams)
                 {
-                    int hr;
-
                     //wrap up here...we need to flush everything from the batch feed.
-                    hr = Purge();
-
-                    return hr;
+                    return Purge();
                 }
 
                 public virtual void Free()
@@ -71,8 +66,7 @@ namespace WelmeLin
                 {
                     get
                     {
-                        IGDataRequestFactory rf = _service.RequestFactory;
-                        return rf;
+                        return _service.RequestFactory;
                     }
                 }
 
@@ -85,8 +79,6 @@ namespace WelmeLin
                 {
                     int hr = Module1.S_OK;
                     MailItemFeed batch = null;
-                
-                    batch = null;
 
                     //push our changed entries out to Google   
                     if (_username != "")
@@ -117,22 +109,17 @@ namespace WelmeLin
                 {
                     Uri batchUri;
                     MailItemFeed feed;
-                    MailItemEntry[] list;
-
-                    batchUri = null; feed = null; list = null; MailItemEntry entry = null;
 
                     batchUri = new Uri("https://apps-apis.google.com/a/feeds/migration/2.0" + "/default"
                         + "/mail" + "/batch");
 
                     feed = new MailItemFeed(batchUri, _service);
 
-                    list = entries;
-                    for(int i = 0; i < list.Length; i++)
+                    for(int i = 0; i < entries.Length; i++)
                     {
-                        entry = list[i];
-                        feed.Entries.Add(entry);
+                        feed.Entries.Add(entries[i]);
                     }
-                    return  (MailItemFeed)_service.Batch((AtomFeed)feed, batchUri);
+                    return (MailItemFeed)_service.Batch(feed, batchUri);
                 }
 
                 /// <summary>
